@@ -2,5 +2,5 @@
 /// Holds the bundled game's version string and its SHA-256 hex digest.
 /// </summary>
 internal static class BuildInfo {
-	public const string Version="2.9.1", Sha256="B89A644D93617450BBB380C421364044828153EB645834B52A02A13BF8D3ACD4";
+	public const string Version="2.9.1", Sha256="B272DEC27CC9B514AD1F14DD22A309E318F11B059F4E7BEAF261B14B2ACC204D";
 }

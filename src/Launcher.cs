@@ -30,7 +30,7 @@ internal static class Launcher {
                 var game = copy.ToArray();
                 using (var sha = SHA256.Create()) {
                     var digest = BitConverter.ToString(sha.ComputeHash(game)).Replace("-", "");
-                    if (digest != "B89A644D93617450BBB380C421364044828153EB645834B52A02A13BF8D3ACD4") {
+                    if (digest != BuildInfo.Sha256) {
                         throw new InvalidDataException("The game data is incomplete. Download a fresh copy.");
                     }
                 }
@@ -207,8 +207,8 @@ internal static class Launcher {
         try {
             var game = ReadGame();
             var publisher = Publisher();
-            var version = new Version("2.9.1");
-            var release = new Release(version, version, game.Length, "B89A644D93617450BBB380C421364044828153EB645834B52A02A13BF8D3ACD4", null);
+            var version = new Version(BuildInfo.Version);
+            var release = new Release(version, version, game.Length, BuildInfo.Sha256, null);
             // The decoded publisher key must be exactly 404 bytes, and the Release built from the
             // fixed version and digest must match the game bytes.
             if (publisher.Length != 404 || !release.Matches(game)) {
