@@ -15,7 +15,10 @@ public class HttpsTests {
     public void ChecksPreviewsAndInstallsOverHttpsAndRefusesRedirectsAndMissingFiles() {
         var folder = Fixture.Folder();
         Assert.Equal(0, Fixture.Publish(Fixture.Page("2.10.0"), "2.10.0", "2.9.1", folder));
+        // moved/release.txt is a folder: the stand-in redirects to its slash form, which serves
+        // the folder's index.html, a valid ticket that a followed redirect would accept.
         Directory.CreateDirectory(Path.Combine(folder, "moved", Release.Index));
+        File.Copy(Path.Combine(folder, Release.Index), Path.Combine(folder, "moved", Release.Index, "index.html"));
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;

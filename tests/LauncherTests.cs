@@ -28,8 +28,8 @@ public class LauncherTests {
     }
 
     /// <summary>
-    /// A published 2.10.0 that is also the minimum: Play stays disabled until it is installed, the
-    /// next start plays it, and a damaged copy of it in the cache leaves nothing to play.
+    /// A published 2.10.0 that is also the minimum: Play stays disabled until it is installed, and
+    /// the next start plays it.
     /// </summary>
     [Fact]
     public void WindowChecksPreviewsAndInstallsARequiredUpdateFromALocalFolder() {
@@ -41,6 +41,7 @@ public class LauncherTests {
             window.CheckButton.PerformClick();
             Assert.Equal("Version 2.10.0 is available.", window.Status.Text);
             Assert.StartsWith("Second build", window.Notes.Text);
+            Assert.Equal(new UpdateSource(source).Label, File.ReadAllText(Path.Combine(directory, "Update source.txt")));
             Assert.Contains("Version 2.10.0 is required", window.Summary.Text);
             Assert.False(window.PlayButton.Enabled);
             window.InstallButton.PerformClick();
@@ -50,11 +51,20 @@ public class LauncherTests {
         var next = Fixture.Store(directory);
         Assert.Equal(new Version("2.10.0"), next.Local);
         Assert.True(next.CanPlay);
-        var published = File.ReadAllBytes(Path.Combine(source, "game-2.10.0.bin"));
-        Assert.Equal(published, next.Game);
-        File.WriteAllBytes(Path.Combine(directory, "Verified releases", "game-2.10.0.bin"), new byte[published.Length]);
-        var damaged = Fixture.Store(directory);
-        Assert.True(damaged.CacheDamaged);
-        Assert.False(damaged.CanPlay);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(source, "game-2.10.0.bin")), next.Game);
+    }
+
+    [Fact]
+    public void WindowShowsANotesFailureAndStillOffersInstall() {
+        var source = Fixture.LocalSource();
+        Assert.Equal(0, Fixture.Publish(Fixture.Page("2.10.0"), "2.10.0", "2.9.1", source));
+        File.Delete(Path.Combine(source, "notes-2.10.0.txt"));
+        using (var window = Fixture.Window(Fixture.Folder())) {
+            window.Source.Text = source;
+            window.CheckButton.PerformClick();
+            Assert.Equal("Version 2.10.0 is available.", window.Status.Text);
+            Assert.StartsWith("The patch notes could not be shown.", window.Notes.Text);
+            Assert.True(window.InstallButton.Enabled);
+        }
     }
 }

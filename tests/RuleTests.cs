@@ -35,15 +35,17 @@ public class RuleTests {
     [Fact]
     public void RollbacksAreRefused() {
         var store = Fixture.Store(Fixture.Folder());
-        var canonical = Encoding.UTF8.GetBytes(Release.CanonicalPage(Encoding.UTF8.GetString(Fixture.Game)));
-        store.Check(Fixture.Offer(Fixture.Ticket(BuildInfo.Version, BuildInfo.Version, canonical.Length, Release.Digest(canonical))));
-        Assert.False(store.HasUpdate);
+        // The bundled version is published without its inline icon, so the raw page's digest is
+        // not that of the bundled version.
         foreach (var ticket in new[] {
             Fixture.Ticket("2.9.0", "2.9.0", 2048, Hash),
             Fixture.Ticket(BuildInfo.Version, BuildInfo.Version, Fixture.Game.Length, BuildInfo.Sha256)
         }) {
             Assert.Throws<InvalidDataException>(() => store.Check(Fixture.Offer(ticket)));
         }
+        var canonical = Encoding.UTF8.GetBytes(Release.CanonicalPage(Encoding.UTF8.GetString(Fixture.Game)));
+        store.Check(Fixture.Offer(Fixture.Ticket(BuildInfo.Version, BuildInfo.Version, canonical.Length, Release.Digest(canonical))));
+        Assert.False(store.HasUpdate);
         store.Check(Fixture.Offer(Fixture.Ticket("2.10.0", "2.9.1", 2048, Hash)));
         Assert.True(store.HasUpdate);
         Assert.Throws<InvalidDataException>(() => store.Check(Fixture.Offer(Fixture.Ticket("2.10.0", "2.9.1", 2048, BuildInfo.Sha256))));
@@ -61,6 +63,26 @@ public class RuleTests {
         Assert.Throws<InvalidDataException>(() => new Release(release.Number, release.Minimum, release.Size, BuildInfo.Sha256, null).ReadNotes(notes, Fixture.Key));
         var text = Encoding.ASCII.GetString(notes).Split('\n')[3];
         Assert.Throws<InvalidDataException>(() => release.ReadNotes(Changed(notes, text, "A" + text.Substring(1)), Fixture.Key));
+    }
+
+    /// <summary>
+    /// The installed version becomes the minimum, so a damaged copy leaves nothing to play rather
+    /// than falling back to the bundled game, even when the release allows older versions.
+    /// </summary>
+    [Fact]
+    public void ADamagedCachedGameLeavesNothingToPlay() {
+        var folder = Fixture.LocalSource();
+        Assert.Equal(0, Fixture.Publish(Fixture.Page("2.10.0"), "2.10.0", "2.9.1", folder));
+        var directory = Fixture.Folder();
+        var store = Fixture.Store(directory);
+        var source = new UpdateSource(folder);
+        store.Check(source);
+        store.Install(source, null);
+        var game = Path.Combine(directory, "Verified releases", "game-2.10.0.bin");
+        File.WriteAllBytes(game, new byte[new FileInfo(game).Length]);
+        var damaged = Fixture.Store(directory);
+        Assert.True(damaged.CacheDamaged);
+        Assert.False(damaged.CanPlay);
     }
 
     [Fact]
