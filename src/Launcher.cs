@@ -9,7 +9,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 

@@ -11,9 +11,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.Windows.Forms;
 
 internal sealed class UpdateSource {
 	internal const string DefaultAddress = "https://updates.example/";
