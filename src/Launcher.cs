@@ -202,7 +202,7 @@ internal static class Launcher {
     private static int Main(string[] args) {
         // The self-test runs only when --verify is the sole argument, and in that mode errors give
         // exit code 1 without a message box.
-        var quick = args.Length == 1 && args[0] == "--verify";
+        var selfTest = args.Length == 1 && args[0] == "--verify";
         try {
             var game = ReadGame();
             var publisher = Publisher();
@@ -213,7 +213,7 @@ internal static class Launcher {
             if (publisher.Length != 404 || !release.Matches(game)) {
                 throw new InvalidDataException("Could not verify the bundled game.");
             }
-            if (quick) {
+            if (selfTest) {
                 return Verify(game);
             }
             var data = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -259,7 +259,7 @@ internal static class Launcher {
             return 0;
         }
         catch (Exception error) {
-            if (!quick) {
+            if (!selfTest) {
                 MessageBox.Show("Unbounded Legacy could not open.\n\n" + error.Message + "\n\nTry the browser edition in a desktop browser with WebGL 2.",
                     "Unbounded Legacy", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
