@@ -148,20 +148,20 @@ internal sealed class UpdateStore {
 		// Minimum only rises across refreshes and never drops below the bundled version.
 		if(Minimum==null || Minimum<bundled) Minimum=bundled;
 		// Keep one verified newer game and the strongest verified requirement.
-		Release result=ReadTicket(installed);
-		if(result!=null && result.Number>bundled) {
+		Release installedRelease=ReadTicket(installed);
+		if(installedRelease!=null && installedRelease.Number>bundled) {
 			// The installed version becomes a minimum, so a damaged cached game leaves CanPlay
 			// false instead of falling back.
-			if(Minimum<result.Number) Minimum=result.Number;
+			if(Minimum<installedRelease.Number) Minimum=installedRelease.Number;
 			try {
-				byte[] installedGame=UpdateSource.ReadFile(Path.Combine(cache,result.FileName),result.Size);
-				if(result.Matches(installedGame)) {Local=result.Number;Game=installedGame;}
+				byte[] installedGame=UpdateSource.ReadFile(Path.Combine(cache,installedRelease.FileName),installedRelease.Size);
+				if(installedRelease.Matches(installedGame)) {Local=installedRelease.Number;Game=installedGame;}
 				else CacheDamaged=true;
 			}
 			catch(IOException) { CacheDamaged=true; }
 			catch(InvalidDataException) { CacheDamaged=true; }
 		}
-		foreach(Release other in new Release[]{result,ReadTicket(required),ReadTicket(latest)})
+		foreach(Release other in new Release[]{installedRelease,ReadTicket(required),ReadTicket(latest)})
 			if(other!=null) {
 				if(Minimum<other.Minimum) Minimum=other.Minimum;
 				// Refresh never clears Pending, so it keeps the highest number seen. An equal
