@@ -49,7 +49,6 @@ internal static class Publish {
                 }
                 var notes = Release.LocalNotes(game, release.Number);
                 var file = notes == null ? null : Signed(rsa, Release.NotesBody(release.Number, hash, notes));
-                Directory.CreateDirectory(args[4]);
                 UpdateStore.Put(Path.Combine(args[4], release.FileName), game);
                 if (file != null) {
                     UpdateStore.Put(Path.Combine(args[4], release.NotesFile), file);
